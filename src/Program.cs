@@ -17,11 +17,12 @@ namespace RecvMessage
                 // One read takes at most 64000 bytes; a longer message arrives over several reads
                 // and is printed or echoed in pieces.
                 Byte[] readBuff = new Byte[64000];         //Buffer for reading data
+                TcpClient client = null;
 
                 try
                 {
                     Int32 cnt = 0, timeoutCnt = 3;
-                    TcpClient client = new TcpClient(server, port);
+                    client = new TcpClient(server, port);
                     NetworkStream stream = client.GetStream();
 
                     Console.WriteLine("Connected to server... sending echo string");
@@ -88,9 +89,10 @@ namespace RecvMessage
                 }
                 catch (Exception ex)
                 {
-                    // Any failure, including a refused connection, drops to here and the outer
-                    // loop retries immediately with no delay.
+                    // Any failure, including a refused connection, drops to here; the socket is
+                    // closed and the outer loop retries immediately with no delay.
                     Console.WriteLine(ex.Message);
+                    client?.Close();
                 }
             }
         }
