@@ -34,7 +34,7 @@ namespace RecvMessage
                         if (client.Client.Poll(1000, SelectMode.SelectRead))
                         {
                             // Read the first batch of the TcpServer response bytes.
-                            Int32 len = stream.Read(readBuff, 0, 64000);
+                            Int32 len = stream.Read(readBuff, 0, readBuff.Length);
                             if (len > 0)
                             {
                                 Console.WriteLine("Read {0}", len);
