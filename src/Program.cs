@@ -79,7 +79,7 @@ namespace RecvMessage
                             // The keep-alive is terminated by 0x04, which matches the
                             // TerminationChar default of "4" in AppSettings; it is read here as a
                             // raw control character rather than from settings.
-                            byte[] data = System.Text.Encoding.ASCII.GetBytes((KeepAlive + c.ToString()));
+                            byte[] data = System.Text.Encoding.ASCII.GetBytes(KeepAlive + c.ToString());
 
                             //Send the keepAlive data to the TCP Server.
                             stream.Write(data, 0, data.Length);
